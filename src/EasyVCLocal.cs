@@ -107,6 +107,21 @@ namespace EasyVC {
       }
     }
 
+    /// <summary>
+    /// Channels are averaged to mono because the converter processes a single channel; for
+    /// example, stereo 2048 values give 1024 mono samples.
+    /// </summary>
+    static internal float[] ToMono(float[] data, int channels) {
+      float[] samples = new float[data.Length / channels];
+      for (int i = 0; i < samples.Length; i++) {
+        for (int j = 0; j < channels; j++) {
+          samples[i] += data[i * channels + j];
+        }
+        samples[i] /= channels;
+      }
+      return samples;
+    }
+
     private void OnAudioFilterRead(float[] data, int channels) {
       // Outputs silence while initialization runs, so unconverted audio never plays.
       if (isIniting_) {
@@ -116,15 +131,7 @@ namespace EasyVC {
       if (!isFilter_) {
         return;
       }
-      // Channels are averaged to mono because the converter processes a single channel; for
-      // example, stereo 2048 values give 1024 mono samples.
-      float[] samples = new float[data.Length / channels];
-      for (int i = 0; i < samples.Length; i++) {
-        for (int j = 0; j < channels; j++) {
-          samples[i] += data[i * channels + j];
-        }
-        samples[i] /= channels;
-      }
+      float[] samples = ToMono(data, channels);
       easyVCMain_.SetFrame(samples);
       // GetResult returns null until enough converted samples are buffered for a full block, and
       // the block is then silenced.

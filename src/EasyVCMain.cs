@@ -471,7 +471,8 @@ namespace EasyVC {
             var result = new double[(singleSamples.Length + 1) * 7 * 7 * 2 / 20];
             var result2 = new double[(singleSamples.Length + 1) * 7 * 7 * 2 / 20];
             // Lengths are tracked from the stated ratios, not from native return values:
-            // 24000×7/5×7/5×5/4×3/4/2 ≈ 44100, e.g. 240 becomes 440.
+            // 24000×2×7/5×7/5×5/4×3/4/2 ≈ 44100, e.g. 240 becomes 440.
+            singleSamples = upSampling12(singleSamples);
             convertLength = singleSamples.Length;
             sptk_us_exec(sptkSampling_[57], singleSamples, convertLength, result);
             convertLength = convertLength * 7 / 5;

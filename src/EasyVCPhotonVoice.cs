@@ -1,6 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using Photon.Voice;
+using Photon.Voice.Unity;
 using UnityEngine;
 
 namespace EasyVC {
@@ -8,7 +10,7 @@ namespace EasyVC {
   /// Voice conversion and mic input component with AudioSource
   /// </summary>
   [RequireComponent(typeof(AudioSource))]
-  public class EasyVCPhotonVoice : MonoBehaviour {
+  public class EasyVCPhotonVoice : MonoBehaviour, IAudioPusher<float> {
     ///<summary>Higher this value, the pitch is higher. Default: 1</summary>
     [Range(0f, 8f)]
     public float PitchMul = 1f;
@@ -23,6 +25,19 @@ namespace EasyVC {
 
     private string prevMic_ = null;
     private bool micIsStarted_ = false;
+    private EasyVCMain easyVCMain_ = null;
+    private Action<float[]> push_ = null;
+
+    public int SamplingRate { get { return AudioSettings.outputSampleRate; } }
+    public int Channels { get { return 1; } }
+    public string Error { get { return null; } }
+
+    /// <summary>
+    /// Photon Voice's Recorder hands over the callback that takes the converted mono frames.
+    /// </summary>
+    public void SetCallback(Action<float[]> callback, ObjectFactory<float[], int> bufferFactory) {
+      push_ = callback;
+    }
 
     private void changeMic() {
       // Shares the mic-switching logic with EasyVCMicrophone, applied to this object's
@@ -32,7 +47,13 @@ namespace EasyVC {
 
     private IEnumerator Start() {
       changeMic();
-      yield break;
+      easyVCMain_ = new EasyVCMain();
+      yield return easyVCMain_.InitCoroutine(AudioSettings.outputSampleRate, AudioSettings.outputSampleRate);
+      // The Recorder takes this component as its input, through a factory.
+      var recorder = GetComponent<Recorder>();
+      recorder.SourceType = Recorder.InputSourceType.Factory;
+      recorder.InputFactory = () => this;
+      recorder.RestartRecording();
     }
 
     private void Update() {
@@ -40,9 +61,30 @@ namespace EasyVC {
       if (prevMic_ != MicDeviceName) {
         changeMic();
       }
+      if (easyVCMain_ == null || !(easyVCMain_.InitIsFinished)) {
+        return;
+      }
+      easyVCMain_.PitchMul = PitchMul;
+      easyVCMain_.PitchAdd = PitchAdd;
+      easyVCMain_.Alpha = Alpha;
+    }
+
+    private void OnDestroy() {
+      if (easyVCMain_ != null) {
+        easyVCMain_.Dispose();
+      }
     }
 
     private void OnAudioFilterRead(float[] data, int channels) {
+      // The mic's sound, converted, goes to Photon Voice once a full block is ready.
+      if (easyVCMain_ != null) {
+        float[] samples = EasyVCLocal.ToMono(data, channels);
+        easyVCMain_.SetFrame(samples);
+        float[] ret = easyVCMain_.GetResult(samples.Length);
+        if (ret != null && push_ != null) {
+          push_(ret);
+        }
+      }
       // Sends silence to the mixer on every audio callback, so this object's local output is
       // always muted.
       Array.Copy(new float[data.Length], data, data.Length);

@@ -1,5 +1,6 @@
 using System.Collections;
 using EasyVC;
+using MLAPI;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -8,6 +9,11 @@ namespace EasyVC.Sample {
     public bool IsHost;
 
     private void Start() {
+      if (IsHost) {
+        NetworkManager.Singleton.StartHost();
+      } else {
+        NetworkManager.Singleton.StartClient();
+      }
     }
   }
 
