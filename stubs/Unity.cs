@@ -293,7 +293,10 @@ namespace UnityEngine {
     public static int outputSampleRate { get; set; } = 48000;
   }
 
-  /// <summary>The devices are the WAV files of Folder, named by the file name without extension.</summary>
+  /// <summary>
+  /// The devices are the WAV files of Folder, named by the file name without extension; a recording
+  /// is known by the name it was started with, so the position polls read no folder.
+  /// </summary>
   public static class Microphone {
     public static string Folder;
     private static readonly Dictionary<string, (Stopwatch clock, int rate, bool loop, int length)> recording_ =
@@ -322,17 +325,17 @@ namespace UnityEngine {
         data[i] = (file.sample(position, 0) + file.sample(position, file.channels - 1)) / 2;
       }
       clip.SetData(data, 0);
-      recording_[device(deviceName)] = (Stopwatch.StartNew(), frequency, loop, clip.samples);
+      recording_[deviceName ?? ""] = (Stopwatch.StartNew(), frequency, loop, clip.samples);
       return clip;
     }
 
     public static void End(string deviceName) {
-      recording_.Remove(device(deviceName) ?? "");
+      recording_.Remove(deviceName ?? "");
     }
 
     /// <summary>The recording position, moving with the wall clock from Start.</summary>
     public static int GetPosition(string deviceName) {
-      if (!recording_.TryGetValue(device(deviceName) ?? "", out var r)) {
+      if (!recording_.TryGetValue(deviceName ?? "", out var r)) {
         return 0;
       }
       long position = (long)(r.clock.Elapsed.TotalSeconds * r.rate);
