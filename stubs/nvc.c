@@ -10,6 +10,11 @@
 #include <string.h>
 #include <unistd.h>
 
+/* Debian's libSPTK.a is not built for a shared object: the build keeps its symbols local
+   (--exclude-libs), and its PC-relative uses of stderr link to this hidden copy, opened at load. */
+__attribute__((visibility("hidden"))) FILE *stderr;
+__attribute__((constructor)) static void openStderr(void) { stderr = fdopen(2, "w"); }
+
 #define FS 24000
 #define HOP 120
 #define WIN 1024
