@@ -66,11 +66,10 @@ namespace EasyVC {
         easyVCMain_.PitchAdd = PitchAdd;
         easyVCMain_.Alpha = Alpha;
         // Parameters are copied before ExecAll because whole-clip conversion reads them once;
-        // later slider changes do not affect the clip.
-        float[] ret = easyVCMain_.ExecAll(samples);
-        // Sample count per channel is the interleaved length divided by channels, and the new clip
-        // is created at 24000 Hz to match the conversion output.
-        audioClip_ = AudioClip.Create("EasyVC", ret.Length / audioSource_.clip.channels, audioSource_.clip.channels, 24000, false);
+        // later slider changes do not affect the clip. The channels are averaged to mono first.
+        float[] ret = easyVCMain_.ExecAll(ToMono(samples, audioSource_.clip.channels));
+        // The new clip is mono, as the converter's output, and is created at 24000 Hz to match it.
+        audioClip_ = AudioClip.Create("EasyVC", ret.Length, 1, 24000, false);
         audioClip_.SetData(ret, 0);
         audioSource_.clip = audioClip_;
         // Restarts playback so the replaced clip is heard, including when playOnAwake already

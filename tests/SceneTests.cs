@@ -11,16 +11,23 @@ using Xunit;
 namespace EasyVC.Tests {
   public class SceneTests : Scene {
     [Fact]
-    public void Local_ClipMode_PlaysTheConverted24000HzClip() {
-      var source = Scenes.Clip(Path.Combine(Mics(16000), "mic0.wav"));
-      source.GetComponent<EasyVCLocal>().PitchMul = 2;
-      Engine.Frame();
-      Assert.True(source.isPlaying);
-      Assert.Equal(24000, source.clip.frequency);
-      Assert.InRange(source.clip.samples, 47500, 48500);
-      var played = new float[source.clip.samples];
-      source.clip.GetData(played, 0);
-      Assert.InRange(F0(played, 24000), 285, 315);
+    public void Local_ClipMode_PlaysTheConverted24000HzClip_OfAMonoOrAStereoClip() {
+      var mono = Path.Combine(Mics(16000), "mic0.wav");
+      var stereo = Path.Combine(Path.GetDirectoryName(mono), "stereo.wav");
+      Engine.SaveWav(stereo, Saw(16000, 2).SelectMany(v => new[] { v, 0f }).ToArray(), 16000, 2);
+      foreach (var wav in new[] { mono, stereo }) {
+        Engine.Reset();
+        var source = Scenes.Clip(wav);
+        source.GetComponent<EasyVCLocal>().PitchMul = 2;
+        source.GetComponent<EasyVCLocal>().PitchAdd = 100;
+        Engine.Frame();
+        Assert.True(source.isPlaying);
+        Assert.Equal(24000, source.clip.frequency);
+        Assert.InRange(source.clip.samples, 47500, 48500);
+        var played = new float[source.clip.samples];
+        source.clip.GetData(played, 0);
+        Assert.InRange(F0(played, 24000), 380, 420);
+      }
     }
 
     [Fact]
