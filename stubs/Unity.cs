@@ -333,6 +333,10 @@ namespace UnityEngine {
       recording_.Remove(deviceName ?? "");
     }
 
+    public static bool IsRecording(string deviceName) {
+      return recording_.ContainsKey(deviceName ?? "");
+    }
+
     /// <summary>The recording position, moving with the wall clock from Start.</summary>
     public static int GetPosition(string deviceName) {
       if (!recording_.TryGetValue(deviceName ?? "", out var r)) {
