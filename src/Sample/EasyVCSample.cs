@@ -34,9 +34,11 @@ namespace EasyVC.Sample {
         MicDeviceDropdown.options.Add(data);
       }
       MicDeviceDropdown.value = 0;
-      // Assumes at least one microphone; with none, indexing devices[0] throws.
-      MicDeviceDropdown.captionText.text = Microphone.devices[0];
-      MicrophoneComponent.MicDeviceName = Microphone.devices[0];
+      // With no microphone, the caption and the device name are left as they are.
+      if (Microphone.devices.Length > 0) {
+        MicDeviceDropdown.captionText.text = Microphone.devices[0];
+        MicrophoneComponent.MicDeviceName = Microphone.devices[0];
+      }
       yield break;
     }
 
