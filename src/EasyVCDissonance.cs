@@ -86,7 +86,7 @@ namespace EasyVC {
     private void Update() {
       // Parameters are pushed only after initialization has finished, since the native handle does
       // not exist before that.
-      if (easyVCMain_ == null || !(easyVCMain_.InitIsFinished)) {
+      if (easyVCMain_ == null || !easyVCMain_.InitIsFinished) {
         return;
       }
       easyVCMain_.PitchMul = PitchMul;

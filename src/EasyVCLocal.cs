@@ -90,7 +90,7 @@ namespace EasyVC {
     private void Update() {
       // Update is ignored until the native side is ready; in clip mode parameters were already
       // applied at conversion time.
-      if (easyVCMain_ == null || !(easyVCMain_.InitIsFinished)) {
+      if (easyVCMain_ == null || !easyVCMain_.InitIsFinished) {
         return;
       }
       if (isFilter_) {

@@ -58,7 +58,7 @@ namespace EasyVC {
       // Ten-second looping buffer at the chosen rate.
       audioSource.clip = Microphone.Start(mic, true, 10, newFrequency);
       audioSource.loop = true;
-      while (Microphone.IsRecording(mic) && !(Microphone.GetPosition(mic) >= newFrequency / 100)) ;
+      while (Microphone.IsRecording(mic) && Microphone.GetPosition(mic) < newFrequency / 100) ;
       // Playback begins once about 10 ms has been recorded; this wait blocks the main thread until
       // then, and ends at once when the recording did not start.
       audioSource.Play();

@@ -61,7 +61,7 @@ namespace EasyVC {
       if (prevMic_ != MicDeviceName) {
         changeMic();
       }
-      if (easyVCMain_ == null || !(easyVCMain_.InitIsFinished)) {
+      if (easyVCMain_ == null || !easyVCMain_.InitIsFinished) {
         return;
       }
       easyVCMain_.PitchMul = PitchMul;
