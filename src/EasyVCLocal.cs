@@ -124,7 +124,7 @@ namespace EasyVC {
     private void OnAudioFilterRead(float[] data, int channels) {
       // Outputs silence while initialization runs, so unconverted audio never plays.
       if (isIniting_) {
-        Array.Copy(new float[data.Length], data, data.Length);
+        Array.Clear(data, 0, data.Length);
         return;
       }
       if (!isFilter_) {
@@ -145,7 +145,7 @@ namespace EasyVC {
           }
         }
       } else {
-        Array.Copy(new float[data.Length], data, data.Length);
+        Array.Clear(data, 0, data.Length);
       }
     }
   }

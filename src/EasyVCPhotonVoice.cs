@@ -87,7 +87,7 @@ namespace EasyVC {
       }
       // Sends silence to the mixer on every audio callback, so this object's local output is
       // always muted.
-      Array.Copy(new float[data.Length], data, data.Length);
+      Array.Clear(data, 0, data.Length);
     }
   }
 }
