@@ -344,8 +344,6 @@ namespace EasyVC {
         Debug.LogError("EasyVCMain initialization is not finished.");
         return null;
       }
-      float[] result = null;
-
       double[] allData = new double[samples.Length];
       for (int i = 0; i < samples.Length; i++) {
         allData[i] = samples[i];
@@ -363,7 +361,7 @@ namespace EasyVC {
       nvc_getResult(nvcMain_, retAll, retAll.Length);
       int convertLength;
       var convertRet = outputConvertFrequency(retAll, out convertLength);
-      result = new float[convertLength];
+      var result = new float[convertLength];
       for (int i = 0; i < result.Length; i++) {
         result[i] = (float)convertRet[i];
       }
